@@ -1,5 +1,5 @@
 using SSSGame;
-using SSSGame.PlayerCraftInteractionConfig;
+using static SSSGame.PlayerCraftInteractionConfig;
 
 namespace AskaWolfPrototype;
 

@@ -1,3 +1,4 @@
+using System;
 using HarmonyLib;
 using SandSailorStudio.Inventory;
 using UnityEngine;

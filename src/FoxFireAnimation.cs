@@ -1,3 +1,5 @@
+using System;
+
 namespace AskaWolfPrototype;
 
 internal sealed class FoxFireAnimation(Func<string, int> hash)

@@ -1,9 +1,10 @@
+using System;
 using SandSailorStudio.Inventory;
 using SSSGame;
-using SSSGame.PlayerFarmCropInteractionConfig;
-using SSSGame.PlayerGatherInteractionConfig;
-using SSSGame.VillagerFarmCropInteractionConfig;
-using SSSGame.VillagerGatherInteractionConfig;
+using static SSSGame.PlayerFarmCropInteractionConfig;
+using static SSSGame.PlayerGatherInteractionConfig;
+using static SSSGame.VillagerFarmCropInteractionConfig;
+using static SSSGame.VillagerGatherInteractionConfig;
 using UnityEngine;
 
 namespace AskaWolfPrototype;

@@ -12,4 +12,3 @@ internal enum AnimalPropKind { Pickup, Craft }
 /// </summary>
 internal enum FoxNpcPacketKind : byte { Request = 1, Ack = 2, Villager = 3, Outlet = 4 }
 internal enum FoxSoilToolKind { None, Hoe, Rake, Shovel }
-internal enum FoxVoiceKind { None, Snarl, Pain, Death, Howl }

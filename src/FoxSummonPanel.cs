@@ -1,5 +1,5 @@
 using HarmonyLib;
-using SSSGame.Villager;
+using static SSSGame.Villager;
 using SSSGame.UI;
 using TMPro;
 using UnityEngine;
@@ -175,9 +175,9 @@ internal static class FoxSummonPanel
                 // packet.
                 var palette = new FoxPalette(UnityEngine.Random.Range(0, FoxPalette.Coats.Length), UnityEngine.Random.Range(0, FoxPalette.Eyes.Length));
                 _request = new FoxNpcPacket(
-                    FoxNpcPacketKind.SummonIntent, outlet.Object.Id.Raw,
+                    FoxNpcPacketKind.Request, outlet.Object.Id.Raw,
                     ++_nonce, FoxVillagers.Fingerprint(choice), _toggle.isOn,
-                    (byte)palette.Coat, (byte)palette.Eye);
+                    (byte)palette.Coat, (byte)palette.Eye, 0, 0, 0f, 0f, outlet.Object.StateAuthority.RawEncoded);
                 // The state authority records the intent itself and lets the native summon run at
                 // once.
                 if (outlet.Object.HasStateAuthority) { FoxVillagers.Intent(outlet, _request); return true; }

@@ -335,7 +335,7 @@ namespace AskaWolfPrototype
                 {
                     string rest = FoxRestAnimation.Classify(action, false);
                     if (rest != null) return rest;
-                    string consume = FoxConsumeAnimation.Classify(action);
+                    string consume = FoxConsumeAnimation.Classify(action, null);
                     if (consume != null) return consume;
                     string clip = FoxVillagerActionMapping.Action(action);
                     if (clip != null && !FoxSmithAnimation.IsSmith(clip) && !FoxBuildAnimation.IsBuild(clip) && !FoxSkinAnimation.IsSkin(clip)) work = clip;
