@@ -953,8 +953,10 @@ internal sealed class WolfController : IDisposable
             }
             else if (_fox && _workClip != null && !FoxRestAnimation.IsRest(_workClip) && _speed < 1.2f)
                 _visual.Select(_workClip, false);
-            else if (coveredClip != null)
+            // Coverage states below 250 never become coveredClip; they are the fallback here.
+            else if ((coveredClip ?? nativeClip) != null)
             {
+                if (coveredClip == null) { coveredClip = nativeClip; coveredPhase = nativePhase; }
                 _visual.Select(coveredClip, false);
                 if (FoxCoverageAnimation.FollowsNativePhase(coveredClip))
                     _visual.FollowNativePhase(coveredPhase);
