@@ -55,7 +55,7 @@ public abstract class WorldTest : IDisposable
     protected void Set<T>(ConfigEntry<T> entry, T value)
     {
         var old = entry.Value;
-        _restore.Add(() => entry.Value = old);
+        _restore.Insert(0, () => entry.Value = old);
         entry.Value = value;
     }
 
