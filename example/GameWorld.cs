@@ -83,7 +83,7 @@ public sealed class GameWorld
         obj.AddComponent<MeleeManager>();
         player.Inventory = obj.AddComponent<CharacterInventory>();
         obj.AddComponent<EquipmentManager>();
-        var agent = Child(obj, "Agent").AddComponent<PlayerInteractionAgent>();
+        var agent = obj.AddComponent<PlayerInteractionAgent>();
         var network = obj.AddComponent<NetworkObject>();
         network.Id = new NetworkId(objectId);
         network.StateAuthority = new PlayerRef(reference);

@@ -212,10 +212,9 @@ public class FoxPropsTests : WorldTest
         chosen.carpentries[0].rootObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0.3f, 0.45f, 0.9f), new Vector3(0.2f, 0.1f, 1f)) };
         chosen.carpentries[0].rootObject.AddComponent<MeshRenderer>();
         Carpenter(new Vector3(0f, 0f, 1f), new Vector3(-0.3f, 0.4f, 0.9f)); // nearer, but not the session's
-        // The station is tracked for the agent whose transform holds the fox: here one on the player's root.
         var session = new InteractionSession
         {
-            SessionState = InteractionSessionState.Running, Agent = _player.gameObject.AddComponent<PlayerInteractionAgent>(), Interaction = chosen
+            SessionState = InteractionSessionState.Running, Agent = _agent, Interaction = chosen
         };
         chosen._OnStartSession(session);
         State("Actions.Carpentry.Carpentry Idle");
