@@ -1025,9 +1025,11 @@ namespace SSSGame.UI
         public RectTransform ConfirmButton, CancelButton;
         public Il2CppReferenceArray<RectTransform> slotsBackgrounds;
         public TMP_Text pageTitleText, deniedMessageText;
+        // Counts the game's own confirms, so the host sees whether one ran.
+        public int confirmed;
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnSetup() { }
         [MethodImpl(MethodImplOptions.NoInlining)] public void OnClosed() { }
-        [MethodImpl(MethodImplOptions.NoInlining)] public void _OnConfirmButtonPressed() { }
+        [MethodImpl(MethodImplOptions.NoInlining)] public void _OnConfirmButtonPressed() => confirmed++;
     }
 }
 
