@@ -36,7 +36,7 @@ public class CoopTests : WorldTest
         var b = runner.Outbox[0].Data;
         Assert.Equal(48, b.Length);
         Assert.Equal("ASKAFOX\0", Encoding.ASCII.GetString(b, 0, 8));
-        Assert.Equal("wolf_walk", LocalVisual.ClipName);
+        Assert.Equal("wolf_walk", Clip);
         Assert.Equal(new byte[] { 1, 3, 3, 5, 1 }, b[8..13]); // version, fox and visible, coat, eye, clip
         Assert.Equal((1, 100u, LocalVisual.Animation), (Int(b, 16), UInt(b, 20), UInt(b, 28)));
         Assert.Equal(LocalVisual.PlaybackTime, Float(b, 32), 4);

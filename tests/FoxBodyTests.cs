@@ -14,20 +14,13 @@ namespace AskaWolfPrototype.Tests;
 /// <summary>The local fox's body in the world: hitbox, camera, first person, footsteps, voice, bites, finder.</summary>
 public class FoxBodyTests : WorldTest
 {
-    private PlayerCharacter Fox()
-    {
-        var player = World.Spawn(World.Definition(GameWorld.FoxDefinitionName));
-        GameWorld.Step(40);
-        return player;
-    }
-
     private static Transform Geometry(PlayerCharacter player) => player.GetCharacterMovement().characterGeometry.transform;
 
     [Fact]
     public void HitboxFitsTheUprightCapsuleToTheFoxAndAimsAtItsTorso()
     {
         Set(Plugin.HeightOffset, 0.2f);
-        var player = Fox();
+        var player = SpawnFox();
         var capsule = player.GetComponent<CapsuleCollider>();
         Assert.Equal(1.10f, capsule.height, 4);
         // Its bottom sits on the fox root, which the height offset lifts by 0.2.
@@ -83,7 +76,7 @@ public class FoxBodyTests : WorldTest
     [Fact]
     public void CameraRigsAreLoweredWhileTheLocalFoxIsLive()
     {
-        var player = Fox();
+        var player = SpawnFox();
         var (input, normal, aim) = Cameras();
         input.UpdateCamera();
         input.UpdateCamera();
@@ -100,7 +93,7 @@ public class FoxBodyTests : WorldTest
     [Fact]
     public void CameraPutsRigsBackForANewInputManagerAndForAZeroOffset()
     {
-        Fox();
+        SpawnFox();
         var (first, normal, _) = Cameras();
         first.UpdateCamera();
         var (second, other, _) = Cameras();
@@ -115,7 +108,7 @@ public class FoxBodyTests : WorldTest
     [Fact]
     public void FirstPersonCameraUsesTheFoxHeadOnlyDuringItsLateUpdate()
     {
-        var player = Fox();
+        var player = SpawnFox();
         var head = new GameObject("Head").transform;
         head.SetParent(Geometry(player), false);
         head.localPosition = new Vector3(0f, 1.7f, 0f);
@@ -145,7 +138,7 @@ public class FoxBodyTests : WorldTest
     [Fact]
     public void FootstepsPlayTheWolfPawsExceptUnderwater()
     {
-        var player = Fox();
+        var player = SpawnFox();
         var feet = Geometry(player).GetComponent<FootPlantingPlayer>();
         var source = feet.footstepAudioSource;
         var human = new AudioSurface { name = "defaultSurfaceHuman", audioMixerGroup = new UnityEngine.Audio.AudioMixerGroup() };
@@ -186,7 +179,7 @@ public class FoxBodyTests : WorldTest
     [Fact]
     public void VoiceTakesUpANewEventArrayAndLeavesOtherSoundsAlone()
     {
-        var player = Fox();
+        var player = SpawnFox();
         var sounds = Geometry(player).GetComponent<AnimatorEventPlaySounds>();
         var swing = new SoundsList { name = "SwordSwing" };
         var attack = new SoundsList { name = "AskaAttackLong" };
@@ -238,7 +231,7 @@ public class FoxBodyTests : WorldTest
     public void HeavyFoxBiteIsScaledAndMakesTheTargetBleed()
     {
         Set(Plugin.PlayerBiteDamageScale, 0.25f); Set(Plugin.PlayerHeavyBiteBleedChance, 1f); Set(Plugin.PlayerHeavyBiteBleedDuration, 12f);
-        var player = Fox();
+        var player = SpawnFox();
         var fist = Fist(player);
         var bleed = Bleeding();
         var target = Target(bleed);
@@ -253,7 +246,7 @@ public class FoxBodyTests : WorldTest
     [Fact]
     public void LightHitsWeaponsAndHumansAreNotBites()
     {
-        var fox = Fox();
+        var fox = SpawnFox();
         var human = World.Spawn(World.Definition(GameWorld.HumanDefinitionName), local: false, reference: 2, objectId: 101);
         GameWorld.Step();
         var target = Target(Bleeding());
@@ -273,7 +266,7 @@ public class FoxBodyTests : WorldTest
     [Fact]
     public void MissingOrChangedBleedTableIsWarnedOnceAndAppliesNothing()
     {
-        var player = Fox();
+        var player = SpawnFox();
         var fist = Fist(player);
         var missing = Target(null);
         var changed = Target(Bleeding(StatusEffectModifierTable.StackingBehaviour.None));
@@ -300,7 +293,7 @@ public class FoxBodyTests : WorldTest
     [Fact]
     public void ResourceFinderPulseOfAFoxReachesFurtherAndGoesWithTheAgent()
     {
-        var player = Fox();
+        var player = SpawnFox();
         var agent = player.GetComponentInChildren<PlayerInteractionAgent>();
         var (animator, stock) = Finder(agent);
         agent.ActivateResourceFinder();

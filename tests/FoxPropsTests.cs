@@ -154,7 +154,7 @@ public class FoxPropsTests : WorldTest
         var right = display._rightHandDisplayObj = Item("Mallet", _hand);
         display.BeginCraftingSequence(craft);
         GameWorld.Step(12); // renewed every frame, well past the 0.25 s lease
-        Assert.Equal("fox_craft_work", LocalVisual.ClipName);
+        Assert.Equal("fox_craft_work", Clip);
         var paw = LocalVisual.ItemSocket(true);
         Near(paw.position, Centre(left));
         Near(paw.position, Centre(right));
@@ -178,7 +178,7 @@ public class FoxPropsTests : WorldTest
         var meal = new Consumable { ConsumableInfo = new ConsumableInfo { moveSet = new Moveset { attackActionName = "Eat", displayDuration = 2f } } };
         Assert.True(meal._TryPlayConsumeAnimation(_player.gameObject));
         GameWorld.Step(2);
-        Assert.Equal("fox_eat", LocalVisual.ClipName);
+        Assert.Equal("fox_eat", Clip);
         Near(Mouth.position, Centre(food));
         Facing(Mouth.rotation * Quaternion.Euler(0f, 90f, 0f), food.transform.rotation);
 
@@ -220,7 +220,7 @@ public class FoxPropsTests : WorldTest
         State("Actions.Carpentry.Carpentry Idle");
         var pull = new Vector3(0.3f, 0.5f, 0.9f) - Wrist;
         GameWorld.Step();
-        Assert.Equal("fox_carpentry_idle", LocalVisual.ClipName);
+        Assert.Equal("fox_carpentry_idle", Clip);
         Near(pull * (4f / 30f), Root.position);
         GameWorld.Step(7); // 0.25 s in all
         Near(pull, Root.position);
@@ -257,7 +257,7 @@ public class FoxPropsTests : WorldTest
         PastStationScan();
         State("Actions.Anvil");
         GameWorld.Step(6);
-        Assert.Equal("fox_anvil_tap", LocalVisual.ClipName);
+        Assert.Equal("fox_anvil_tap", Clip);
         Near(new Vector3(0f, 0f, 0.3f), Root.position); // at most 0.3
 
         Rerun(() => anvil.hitFxPos.localPosition = new Vector3(0f, 0.8f, 0.5f), "Actions.Anvil", 6);
@@ -281,7 +281,7 @@ public class FoxPropsTests : WorldTest
         PastStationScan();
         State("Actions.Bellows.Bellows Idle Up");
         GameWorld.Step(6);
-        Assert.Equal("fox_bellows_up", LocalVisual.ClipName);
+        Assert.Equal("fox_bellows_up", Clip);
         Near(board.TransformPoint(new Vector3(0.01f, 1.02f, 0.39f)), Root.position);
         Facing(Quaternion.LookRotation(board.TransformDirection(new Vector3(0f, -1f, -0.31f)).normalized, up), Root.rotation);
 
@@ -303,7 +303,7 @@ public class FoxPropsTests : WorldTest
         PastStationScan();
         State("Actions.Religion.Shaman Praying");
         GameWorld.Step(11);
-        Assert.Equal("fox_research", LocalVisual.ClipName);
+        Assert.Equal("fox_research", Clip);
         Near(new Vector3(0f, 0f, 0.35f), Root.position); // at most 0.35
 
         State(null);

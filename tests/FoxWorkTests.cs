@@ -23,13 +23,11 @@ public class FoxWorkTests : WorldTest
     private PlayerCharacter _player;
     private PlayerInteractionAgent Agent => _player.GetComponentInChildren<PlayerInteractionAgent>();
     private Animator HumanAnimator => _player.GetCharacterMovement().GetAnimator();
-    private static string Clip => LocalVisual.ClipName;
     private static float Phase => LocalVisual.PlaybackTime / LocalVisual.Length(Clip);
 
     public FoxWorkTests()
     {
-        _player = World.Spawn(World.Definition(GameWorld.FoxDefinitionName));
-        GameWorld.Step(40);
+        _player = SpawnFox();
     }
 
     private T Station<T>(string name) where T : Component

@@ -63,6 +63,15 @@ public abstract class WorldTest : IDisposable
     protected IEnumerable<string> Logged => Host.Log.Skip(_logStart).Select(l => l.Message);
 
     private protected static WolfVisual LocalVisual => Plugin.Behaviour.LocalCameraVisual;
+    private protected static string Clip => LocalVisual.ClipName;
+
+    /// <summary>Spawns the local player as the picker's Fox and runs frames until the fox is attached.</summary>
+    protected SSSGame.PlayerCharacter SpawnFox()
+    {
+        var player = World.Spawn(World.Definition(GameWorld.FoxDefinitionName));
+        GameWorld.Step(40);
+        return player;
+    }
 
     public void Dispose()
     {

@@ -10,8 +10,7 @@ public class LocalFoxTests : WorldTest
     [Fact]
     public void FoxChosenInThePickerIsShownAsFoxAndFollowsTheVisualSettings()
     {
-        var player = World.Spawn(World.Definition(GameWorld.FoxDefinitionName));
-        GameWorld.Step(40);
+        var player = SpawnFox();
         var fox = GameWorld.FoxVisual(player);
         Assert.True(fox.activeInHierarchy);
         var skin = fox.GetComponent<SkinnedMeshRenderer>();
@@ -46,8 +45,7 @@ public class LocalFoxTests : WorldTest
     [Fact]
     public void RavenModeAndDisablingShowTheHumanAgain()
     {
-        var player = World.Spawn(World.Definition(GameWorld.FoxDefinitionName));
-        GameWorld.Step(40);
+        var player = SpawnFox();
         var movement = player.GetCharacterMovement();
         movement.IsRaven = true;
         GameWorld.Step();

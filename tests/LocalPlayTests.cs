@@ -14,15 +14,9 @@ public class LocalPlayTests : WorldTest
 {
     private PlayerCharacter _player;
 
-    private PlayerCharacter Fox()
-    {
-        _player = World.Spawn(World.Definition(GameWorld.FoxDefinitionName));
-        GameWorld.Step(40);
-        return _player;
-    }
+    private PlayerCharacter Fox() => _player = SpawnFox();
 
     private Animator Human => _player.GetCharacterMovement().GetAnimator();
-    private string Clip => LocalVisual.ClipName;
 
     private static AnimatorStateInfo State(string path, float time = 0.3f, bool loop = false) =>
         new() { fullPathHash = Animator.StringToHash(path), normalizedTime = time, loop = loop };
