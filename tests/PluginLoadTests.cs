@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -13,15 +14,25 @@ public class PluginLoadTests
     public void LoadBindsSettingsAddsBehaviourAndAppliesEveryPatch()
     {
         Host.Load();
-        Assert.Equal(("General", "ToggleKey", KeyCode.F10), (Plugin.ToggleKey.Definition.Section, Plugin.ToggleKey.Definition.Key, Plugin.ToggleKey.DefaultValue));
-        Assert.Equal(("Diagnostics", "FoxAnimationPreviewKey", KeyCode.F8), (Plugin.FoxPreviewKey.Definition.Section, Plugin.FoxPreviewKey.Definition.Key, Plugin.FoxPreviewKey.Value));
-        Assert.Equal(("Camera", "ThirdPersonHeightOffset", -1f), (Plugin.CameraHeightOffset.Definition.Section, Plugin.CameraHeightOffset.Definition.Key, Plugin.CameraHeightOffset.Value));
-        Assert.Equal(("Visuals", "Scale", 1f), (Plugin.Scale.Definition.Section, Plugin.Scale.Definition.Key, Plugin.Scale.Value));
-        Assert.True(Plugin.Enabled.Value && Plugin.UseCharacterSelection.Value && Plugin.HideEquipment.Value && Plugin.PlayerBiteEnabled.Value);
-        // The file held 100 seconds; the range ends at 60.
-        Assert.Equal(60f, Plugin.PlayerHeavyBiteBleedDuration.Value);
+        Bound(Plugin.Enabled, "General", "Enabled", true);
+        Bound(Plugin.UseCharacterSelection, "General", "UseCharacterSelection", true);
+        Bound(Plugin.ToggleKey, "General", "ToggleKey", KeyCode.F10);
+        Bound(Plugin.LogGaitChanges, "Diagnostics", "LogGaitChanges", true);
+        Bound(Plugin.FoxPreviewKey, "Diagnostics", "FoxAnimationPreviewKey", KeyCode.F8);
+        Bound(Plugin.HideEquipment, "Visuals", "HideEquipment", true);
+        Bound(Plugin.Scale, "Visuals", "Scale", 1f);
+        Bound(Plugin.HeightOffset, "Visuals", "HeightOffset", 0f);
+        Bound(Plugin.TurnOffset, "Visuals", "YawOffset", 0f);
+        Bound(Plugin.CameraHeightOffset, "Camera", "ThirdPersonHeightOffset", -1f);
+        Bound(Plugin.FirstPersonCompatibility, "Camera", "FirstPersonCompatibility", true);
+        Bound(Plugin.PlayerBiteEnabled, "Player combat", "PlayerBites", true);
+        Bound(Plugin.PlayerBiteDamageScale, "Player combat", "BiteBaseDamageMultiplier", .1f);
+        Bound(Plugin.PlayerHeavyBiteBleedChance, "Player combat", "HeavyBiteBleedChance", 1f);
+        Bound(Plugin.PlayerHeavyBiteBleedDuration, "Player combat", "HeavyBiteBleedDuration", 60f);
+        // The file held 100 seconds for the bleed; the range ends at 60, which is written back.
         Assert.Contains("HeavyBiteBleedDuration = 60", File.ReadAllText(Host.ConfigFile));
-        Assert.Contains("NewFoxCoat", File.ReadAllText(Host.ConfigFile));
+        Assert.Contains("[Customization]", File.ReadAllText(Host.ConfigFile));
+        Assert.Contains("NewFoxEyes = 0", File.ReadAllText(Host.ConfigFile));
 
         Assert.NotNull(Plugin.Behaviour);
         Assert.Same(Plugin.Behaviour, Object.FindObjectsOfType<WolfBehaviour>().Single());
@@ -38,4 +49,7 @@ public class PluginLoadTests
 
         Assert.Contains(Host.Log, line => line.Message.StartsWith("ASKA Fox 0.6.49 loaded."));
     }
+
+    private static void Bound<T>(ConfigEntry<T> entry, string section, string key, T value) =>
+        Assert.Equal((section, key, value, value), (entry.Definition.Section, entry.Definition.Key, entry.DefaultValue, entry.Value));
 }
