@@ -60,4 +60,14 @@ public class LocalFoxTests : WorldTest
         Assert.Null(GameWorld.FoxVisual(player));
         Assert.False(GameWorld.HumanHidden(player));
     }
+
+    [Fact]
+    public void MeshEquipmentStaysVisibleWhenEquipmentIsNotHidden()
+    {
+        Set(Plugin.HideEquipment, false);
+        var player = SpawnFox();
+        var geometry = player.GetCharacterMovement().characterGeometry;
+        Assert.True(geometry.GetComponentInChildren<SkinnedMeshRenderer>().forceRenderingOff);
+        Assert.False(geometry.GetComponentInChildren<MeshRenderer>().forceRenderingOff);
+    }
 }
