@@ -79,7 +79,7 @@ internal static class WolfSelection
     {
         return record is not null
             && record.TryGetElement(FoxSaveKey, out var fox)
-            && fox?.Cast<DataElementBool>()?.value == true;
+            && fox?.TryCast<DataElementBool>()?.value == true;
     }
 
     /// <summary>

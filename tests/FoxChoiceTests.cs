@@ -139,6 +139,9 @@ public class FoxChoiceTests : WorldTest
         var storage = Keep(new GameObject("Storage")).AddComponent<StorageManager>();
         storage.AllSessions.Add(Slot("fox-slot", Record(true, coat: 3, eye: 4)));
         storage.AllSessions.Add(Slot("human-slot", Record(false)));
+        var intMarker = new DataObject();
+        intMarker.AddElement(FoxKey, 1); // a marker that is not a bool reads as human
+        storage.AllSessions.Add(Slot("int-slot", intMarker));
         var page = Picker();
         Choose(page, 0);
         var display = page.characterSetups[0].characterDisplay;
@@ -156,6 +159,12 @@ public class FoxChoiceTests : WorldTest
         Assert.Null(Preview(page));
         Assert.False(body.forceRenderingOff);
         Assert.Contains("Save preview identity: human for human-slot.", Logged);
+
+        page.TryLoadCharacterFromSaveFile("int-slot");
+        GameWorld.Step();
+        Assert.Null(Preview(page));
+        Assert.Contains("Save preview identity: human for int-slot.", Logged);
+        Assert.False(WolfVisual.SessionFailed);
     }
 
     [Fact]
