@@ -675,12 +675,13 @@ internal sealed class WolfController : IDisposable
             // resident human silhouettes, and therefore follow the animal.
             var stillCarried = _held.Owns(state.Renderer) || _food.Owns(state.Renderer) ||
                 _props.Owns(state.Renderer);
-            // Renderers that have left the body and are no longer carried get their original state
-            // back. Everything else is forced off again each frame, because the game may turn them
-            // back on.
+            // Renderers that have left the body, or that HideHuman keeps visible with HideEquipment
+            // off, and are no longer carried get their original state back. Everything else is
+            // forced off again each frame, because the game may turn them back on.
             if (!stillCarried &&
                 (_movement.characterGeometry == null ||
-                 !state.Renderer.transform.IsChildOf(_movement.characterGeometry.transform)) &&
+                 !state.Renderer.transform.IsChildOf(_movement.characterGeometry.transform) ||
+                 (!Plugin.HideEquipment.Value && state.Skin == null)) &&
                 !_carry.Owns(state.Renderer))
             {
                 state.Renderer.forceRenderingOff = state.ForcedOff;

@@ -113,6 +113,13 @@ public class FoxPropsTests : WorldTest
         GameWorld.Step(30);
         Near(_hand.position, picked.transform.position);
         Assert.True(picked.GetComponent<Renderer>().forceRenderingOff);
+
+        // With HideEquipment off the item comes back to the hand visible, as mesh equipment stays.
+        Set(Plugin.HideEquipment, false);
+        var shown = info.SpawnObject(_hand);
+        GameWorld.Step(33); // past its second, and the frames after its release
+        Near(_hand.position, shown.transform.position);
+        Assert.False(shown.GetComponent<Renderer>().forceRenderingOff);
     }
 
     [Fact]
