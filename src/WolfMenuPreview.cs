@@ -305,11 +305,12 @@ internal sealed class WolfMenuPreview : IDisposable
         {
             if (item.renderer != null)
             {
-                // A renderer stays off if it was off before, or if the display is hidden now.
+                // A renderer stays off if it was off before, or if the display is hidden now; the
+                // records are then kept so a Restore once the display shows again puts them back.
                 item.renderer.forceRenderingOff = item.original || !_displayVisible;
             }
         }
-        _hidden.Clear();
+        if (_displayVisible) _hidden.Clear();
 
         foreach (var item in _panels.Values)
         {

@@ -165,6 +165,13 @@ public class FoxChoiceTests : WorldTest
         Assert.Null(Preview(page));
         Assert.Contains("Save preview identity: human for int-slot.", Logged);
         Assert.False(WolfVisual.SessionFailed);
+
+        // A human slot shown while the Fox is chosen hides the display; choosing the human shows its body again.
+        Choose(page, 1);
+        page.TryLoadCharacterFromSaveFile("human-slot");
+        GameWorld.Step();
+        Choose(page, 0);
+        Assert.False(body.forceRenderingOff);
     }
 
     [Fact]
