@@ -491,7 +491,7 @@ namespace AskaWolfPrototype
             _harvestSession = null; _skinMoveset = IntPtr.Zero; _skinContext = false;
             _gatherSession = null; _gathering.Reset(); _gatherWork = null; _nextGatherCheck = 0;
             _nativeSignals.Reset(); _nativeWork = _nativeRest = _nativeToolWork = _coverageFallback = null; _nativeRestEnding = false; _pulse = null; _until = 0;
-            _pickupWindow.Reset(); _pickupSlots.Clear(); _nextPickupScan = 0;
+            _pickupWindow.Reset(); _pickupSlots.Clear(); _nextPickupScan = 0; _scan = 0;
             if (_melee != null && _swing != null) _melee.OnBeginDamageSwing -= _swing;
             if (_v != null && _damage != null) _v.OnTakeDamage -= _damage;
             _swing = null; _damage = null; _melee = null;

@@ -225,6 +225,10 @@ public class FoxVillagerTests : WorldTest
         AssertHuman(villager);
 
         GameWorld.Step();
+        // A lost fox is rebuilt with the human body hidden again at once.
+        Object.Destroy(FoxOf(villager));
+        GameWorld.Step(2);
+        Assert.All(villager.Geometry.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.forceRenderingOff));
         // A fox rig that cannot be built again makes the rebuild of a lost fox fail.
         WolfVisual.SessionFailed = true;
         try { Object.Destroy(FoxOf(villager)); GameWorld.Step(2); }
