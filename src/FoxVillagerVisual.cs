@@ -203,7 +203,7 @@ namespace AskaWolfPrototype
         }
         private void Track(GameObject prop, AnimalPropKind kind)
         {
-            if (prop == null || _carry.Contains(prop) || _props.IsRetired(prop)) return;
+            if (prop == null || _carry.Contains(prop) || (kind == AnimalPropKind.Pickup && _props.IsRetired(prop))) return;
             Remember(prop); _props.Add(prop, kind);
         }
 

@@ -193,6 +193,19 @@ public class FoxVillagerTests : WorldTest
         GameWorld.Step();
         Assert.Equal("wolf_idle", Clip(villager));
 
+        // A craft tool comes back to the fox after a pause in the craft longer than its lease.
+        var display = Make<CraftInteractionDisplay>("Craft display");
+        var tool = Make<MeshRenderer>("Chisel", villager.transform);
+        display._leftHandDisplayObj = tool.gameObject;
+        display.BeginCraftingSequence(new InteractionSession { Agent = villager, SessionState = InteractionSessionState.Active });
+        foreach (var craft in new[] { "Actions.Crafting.Craft", "Idle", "Actions.Crafting.Craft" })
+        {
+            State(villager, craft);
+            GameWorld.Step(10);
+        }
+        Assert.Equal("fox_craft_work", Clip(villager));
+        Assert.False(tool.forceRenderingOff);
+
         var bed = Make<HealInteraction>("Bed");
         bed.healOutlet = Make<HealOutlet>("Heal outlet");
         bed.healOutlet.healInteraction_Wounded = bed;
