@@ -78,6 +78,18 @@ internal sealed partial class AnimalCarryVisuals
     }
 
     /// <summary>
+    /// The rendering flag a copied source renderer had before its copy hid it, so a caller that
+    /// records it later keeps the true original; any other renderer gives its current flag.
+    /// </summary>
+    internal bool OriginalOff(Renderer renderer)
+    {
+        foreach (Display display in _shown.Values)
+            foreach (var part in display.Parts)
+                if (part.Source == renderer) return part.Hidden;
+        return renderer.forceRenderingOff;
+    }
+
+    /// <summary>
     /// Rebuilds the wanted set for one frame, drops copies whose source is gone or changed, and
     /// creates copies for new sources. exclude runs for every wanted source on every call,
     /// including those already shown.

@@ -239,7 +239,7 @@ namespace AskaWolfPrototype
                 if (skinned == null && renderer.TryCast<MeshRenderer>() == null) continue;
                 // Only the first sighting is recorded, so Restore later returns the renderer to
                 // its true original state and not to a value this class has already changed.
-                if (!_hidden.ContainsKey(renderer.GetInstanceID())) _hidden[renderer.GetInstanceID()] = (renderer, renderer.forceRenderingOff, skinned, skinned != null && skinned.updateWhenOffscreen);
+                if (!_hidden.ContainsKey(renderer.GetInstanceID())) _hidden[renderer.GetInstanceID()] = (renderer, _carry.OriginalOff(renderer), skinned, skinned != null && skinned.updateWhenOffscreen);
                 // Skinned meshes keep updating while hidden, so bones and attach points that props
                 // follow stay current.
                 if (skinned != null) skinned.updateWhenOffscreen = true;

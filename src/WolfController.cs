@@ -1200,7 +1200,7 @@ internal sealed class WolfController : IDisposable
             {
                 _hidden[id] = new HiddenRenderer
                 {
-                    Renderer = renderer, ForcedOff = renderer.forceRenderingOff,
+                    Renderer = renderer, ForcedOff = _carry.OriginalOff(renderer),
                     Skin = skin,
                     Offscreen = skin != null && skin.updateWhenOffscreen
                 };

@@ -35,6 +35,15 @@ public class FoxPropsTests : WorldTest
         GameWorld.Step();
         Assert.Null(Copy("Axe"));
         Assert.False(axe.GetComponent<Renderer>().forceRenderingOff);
+
+        // With HideEquipment on, a tool copied before a renderer scan shows again once the fox is off.
+        Set(Plugin.HideEquipment, true);
+        item.equipped = true;
+        GameWorld.Step(40);
+        Assert.True(axe.GetComponent<Renderer>().forceRenderingOff);
+        EngineHost.Press(KeyCode.F10);
+        GameWorld.Step(2);
+        Assert.False(axe.GetComponent<Renderer>().forceRenderingOff);
     }
 
     [Fact]

@@ -224,6 +224,17 @@ public class FoxVillagerTests : WorldTest
     public void HumanLookComesBackWhenDisabledHiddenFailedOrGone()
     {
         var villager = ShownFox(new FoxPalette(1, 1));
+        // A tool copied onto the fox before a renderer scan shows again with the human.
+        var hand = villager.grabbingHand = Make<Transform>("Hand", villager.Geometry.transform, 1f);
+        var axe = Make<MeshRenderer>("Axe", hand);
+        axe.gameObject.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one) };
+        var point = new EquipPoint { handle = hand };
+        var tool = new EquipmentItem { count = 1, equipped = true, equippedObject = axe.gameObject };
+        tool.activePoints.Add(point);
+        point.currentItem = tool;
+        (villager.Equipment = villager.gameObject.AddComponent<EquipmentManager>()).equipPoints.Add(point);
+        GameWorld.Step(40);
+        Assert.True(axe.forceRenderingOff);
         Set(Plugin.Enabled, false);
         GameWorld.Step();
         AssertHuman(villager);
