@@ -253,7 +253,7 @@ namespace AskaWolfPrototype
         };
 
         /// <summary>
-        /// Union of NewClips and every clip named in States. IsClip uses it to tell replacement
+        /// Union of CoverageClips and every clip named in States. IsClip uses it to tell replacement
         /// clips apart from anything else.
         /// </summary>
         private static readonly HashSet<string> Clips = new HashSet<string>();
@@ -262,7 +262,7 @@ namespace AskaWolfPrototype
         /// phase-locked even if another row used it as looping.
         /// </summary>
         private static readonly HashSet<string> PhaseLocked = new HashSet<string>();
-        private static readonly HashSet<string> NewClips = new HashSet<string>
+        private static readonly HashSet<string> CoverageClips = new HashSet<string>
         {
             "fox_swim", "fox_crouch_idle", "fox_crouch_walk", "fox_slide", "fox_slide_end",
             "fox_ladder_idle", "fox_ladder_step_left", "fox_ladder_step_right", "fox_ladder_enter",
@@ -288,13 +288,13 @@ namespace AskaWolfPrototype
         private readonly Dictionary<int, (string Clip, int Priority, bool OneShot)> _states = new Dictionary<int, (string, int, bool)>();
 
         /// <summary>
-        /// NewClips goes in first because the walking variants (fox_crouch_walk, fox_guard_walk,
+        /// CoverageClips goes in first because the walking variants (fox_crouch_walk, fox_guard_walk,
         /// fox_bow_aim_walk) only appear as outputs of Resolve, not in States. Without this step
         /// IsClip would reject them.
         /// </summary>
         static FoxCoverageAnimation()
         {
-            foreach (string clip in NewClips)
+            foreach (string clip in CoverageClips)
                 Clips.Add(clip);
             foreach ((_, string clip, _, bool oneShot) in States)
             {
@@ -314,7 +314,7 @@ namespace AskaWolfPrototype
                 _states.Add(hash(state), (clip, priority, oneShot));
         }
 
-        internal static bool IsNewClip(string? clip) => clip != null && NewClips.Contains(clip);
+        internal static bool IsCoverageClip(string? clip) => clip != null && CoverageClips.Contains(clip);
         internal static bool IsClip(string? clip) => clip != null && Clips.Contains(clip);
         /// <summary>
         /// Clips that are not replacements follow the native phase, and so do one-shot clips. Only

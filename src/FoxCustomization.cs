@@ -128,10 +128,10 @@ internal sealed class FoxCustomizationPanel : IDisposable
         row.m_OnIncrease = new(); row.m_OnDecrease = new();
         foreach (var text in row.GetComponentsInChildren<SSSGame.Localization.LocalizedText>(true))
         { text.enabled = false; UnityEngine.Object.Destroy(text); }
-        var take = row.GetComponent<RectTransform>();
-        take.anchorMin = new Vector2(0, 1); take.anchorMax = new Vector2(1, 1);
-        take.pivot = new Vector2(0.5f, 1); take.sizeDelta = new Vector2(-20, 60);
-        take.anchoredPosition = new Vector2(0, y);
+        var rect = row.GetComponent<RectTransform>();
+        rect.anchorMin = new Vector2(0, 1); rect.anchorMax = new Vector2(1, 1);
+        rect.pivot = new Vector2(0.5f, 1); rect.sizeDelta = new Vector2(-20, 60);
+        rect.anchoredPosition = new Vector2(0, y);
         var layout = row.GetComponent<LayoutElement>();
         // Positions are set by hand, so the row is kept out of the parent layout group.
         if (layout != null)

@@ -50,13 +50,13 @@ internal sealed class FoxHarvestAnimation
         if (!float.IsFinite(normalizedTime) || normalizedTime < 0 || !_states.TryGetValue(state, out var data))
             return false;
         // Looping states wrap to the fractional part, so 2.4 becomes 0.4; others clamp to 0..1.
-        var crossingPoint = loop ? normalizedTime - MathF.Floor(normalizedTime) :
+        var unitTime = loop ? normalizedTime - MathF.Floor(normalizedTime) :
             Math.Clamp(normalizedTime, 0, 1);
         var unitContact = female ? data.Item3 : data.Item2;
         // Piecewise-linear remap that puts the native contact at ContactPhase. With contact 0.35,
         // time 0.175 gives 0.15 and 0.35 gives 0.30.
-        phase = crossingPoint <= unitContact ? crossingPoint / unitContact * ContactPhase :
-            ContactPhase + (crossingPoint - unitContact) / (1 - unitContact) * (1 - ContactPhase);
+        phase = unitTime <= unitContact ? unitTime / unitContact * ContactPhase :
+            ContactPhase + (unitTime - unitContact) / (1 - unitContact) * (1 - ContactPhase);
         clip = data.Item1;
         return true;
     }

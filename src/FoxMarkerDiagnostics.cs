@@ -15,7 +15,7 @@ internal static class FoxMarkerDiagnostics
     /// Caps logged changes per villager at 32; after that the villager stays quiet until dropped
     /// from a pass.
     /// </summary>
-    private const int LastFailedAttempt = 32;
+    private const int MaxAttempts = 32;
     private static readonly Dictionary<int, (Villager Villager, string Key, int Attempts)> Last = [];
     private static readonly HashSet<int> Seen = [];
     private static readonly List<int> Removed = [];
@@ -41,7 +41,7 @@ internal static class FoxMarkerDiagnostics
             // A destroyed villager whose id is reused by another counts as new.
             var repeated = Last.TryGetValue(id, out var previous) && previous.Villager == villager;
             // Logs only when the observed state text changes.
-            if (repeated && (previous.Key == key || previous.Attempts >= LastFailedAttempt)) return;
+            if (repeated && (previous.Key == key || previous.Attempts >= MaxAttempts)) return;
             Last[id] = (villager, key, repeated ? previous.Attempts + 1 : 1);
             Plugin.Logger.LogInfo($"Fox marker diagnostic: {villager.GetName()} #{id}; {key}; " +
                 $"iconPlacement=[{Placement(icon, villager)}]; framePlacement=[{Placement(border, villager)}]");
@@ -52,7 +52,7 @@ internal static class FoxMarkerDiagnostics
             // reads until the villager leaves.
             if (!Last.TryGetValue(id, out var previous) || previous.Villager != villager || previous.Key != "read-failed")
                 Plugin.Logger.LogWarning($"Fox marker diagnostic read skipped: {ex.Message}");
-            Last[id] = (villager, "read-failed", LastFailedAttempt);
+            Last[id] = (villager, "read-failed", MaxAttempts);
         }
     }
 

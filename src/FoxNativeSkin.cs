@@ -17,5 +17,5 @@ return false;}
 internal static bool ReadState(int state,float time,bool loop,bool villager,bool female,bool skinHarvest,out string clip,out float phase)
 {if(FoxSkinAnimation.Read(state,Ground,Tall,time,loop,villager,female,out clip,out phase))return true;
 // Harvest states are mapped with the female flag, then converted to a skinning clip.
-if(!skinHarvest||!FoxNativeHarvest.Signals.Read(state,time,loop,female,out var map,out var harvestPhase))return false;
-return FoxSkinAnimation.BorrowHarvest(skinHarvest,map,harvestPhase,out clip,out phase);}}
+if(!skinHarvest||!FoxNativeHarvest.Signals.Read(state,time,loop,female,out var harvestClip,out var harvestPhase))return false;
+return FoxSkinAnimation.BorrowHarvest(skinHarvest,harvestClip,harvestPhase,out clip,out phase);}}

@@ -228,7 +228,7 @@ internal sealed class FoxRig : IDisposable
                 _clips.Add(pair.Key, pair.Value);
                 // Coverage clips are keyed by the prefixed name, so the cache keys stay unprefixed
                 // while the coverage lookup adds "fox_".
-                if (FoxCoverageAnimation.IsNewClip("fox_" + pair.Key)) _coverageClips.Add(pair.Value);
+                if (FoxCoverageAnimation.IsCoverageClip("fox_" + pair.Key)) _coverageClips.Add(pair.Value);
             }
         }
         using var coatStream = Resource("FoxCoat.png");
@@ -419,7 +419,7 @@ internal sealed class FoxRig : IDisposable
                 : _basePose[index];
         // Blend durations are chosen by the incoming state name first and then by the resolved
         // clip; the first match wins.
-        _blendDuration = FoxCoverageAnimation.IsNewClip(name) ? 0.07f
+        _blendDuration = FoxCoverageAnimation.IsCoverageClip(name) ? 0.07f
             : FoxFireAnimation.IsFire(name) ? 0.18f
             : name == "fox_research" ? 0.45f
             : FoxRitualAnimation.IsRitual(name) ? 0.12f

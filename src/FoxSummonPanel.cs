@@ -90,8 +90,8 @@ internal static class FoxSummonPanel
         }
         else if (_menu.CancelButton != null)
         {
-            var old = _menu.CancelButton;
-            panel.position = old.TransformPoint(new Vector3(old.rect.xMin - 280, old.rect.yMax + 6, 0));
+            var cancel = _menu.CancelButton;
+            panel.position = cancel.TransformPoint(new Vector3(cancel.rect.xMin - 280, cancel.rect.yMax + 6, 0));
         }
     }
     internal static void Close()

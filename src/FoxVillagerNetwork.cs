@@ -213,15 +213,15 @@ internal static class FoxVillagerProtocol {
             || b[13] >= FoxCoopProtocol.Clips.Length || b[14] != 0 || b[15] != 0
             || System.Buffers.Binary.BinaryPrimitives.ReadUInt64LittleEndian(b[48..]) != 0) return false;
         uint id = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(b[16..]);
-        float x = BitConverter.Int32BitsToSingle(System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(b[36..]));
-        float y = BitConverter.Int32BitsToSingle(System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(b[40..]));
+        float time = BitConverter.Int32BitsToSingle(System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(b[36..]));
+        float yaw = BitConverter.Int32BitsToSingle(System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(b[40..]));
         // Time must lie in 0..120 and Yaw in 0..360, so NaN, infinities and out-of-range values
         // drop the whole packet rather than being clamped.
-        if (id == 0 || !float.IsFinite(x) || x < 0 || x > 120 || !float.IsFinite(y) || y < 0 || y > 360) return false;
+        if (id == 0 || !float.IsFinite(time) || time < 0 || time > 120 || !float.IsFinite(yaw) || yaw < 0 || yaw > 360) return false;
         p = new((FoxNpcPacketKind)b[9], id, System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(b[20..]),
             System.Buffers.Binary.BinaryPrimitives.ReadUInt64LittleEndian(b[24..]), b[10] != 0, b[11], b[12],
             b[13], System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(b[32..]),
-            x, y, System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(b[44..]));
+            time, yaw, System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(b[44..]));
         return true;
     }
     internal static bool Acknowledges(FoxNpcPacket request, FoxNpcPacket ack, ulong selected, bool fox)

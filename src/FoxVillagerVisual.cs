@@ -46,7 +46,7 @@ namespace AskaWolfPrototype
         private float _speed;
         private float _scan;
         private float _until;
-        private float _propUntil;
+        private float _temporaryUntil;
         private string _pulse;
         private readonly Dictionary<int, (Renderer Renderer, bool Off, SkinnedMeshRenderer Skinned, bool OffscreenUpdate)> _hidden = new Dictionary<int, (Renderer Renderer, bool Off, SkinnedMeshRenderer Skinned, bool OffscreenUpdate)>();
         private readonly List<int> _released = new List<int>();
@@ -437,8 +437,8 @@ namespace AskaWolfPrototype
             if (_carry.Contains(equip)) equip = null;
             // A new equipment display object is shown in the fox's mouth for 1 s and then
             // released.
-            if (equip != _lastTemporary) { _lastTemporary = equip; _propUntil = Time.time + 1; Remember(equip); }
-            if (Time.time < _propUntil) _temporary.Observe(equip); else _temporary.Release(true);
+            if (equip != _lastTemporary) { _lastTemporary = equip; _temporaryUntil = Time.time + 1; Remember(equip); }
+            if (Time.time < _temporaryUntil) _temporary.Observe(equip); else _temporary.Release(true);
             if (craftDisplay && _craft != null && _craftSession?.SessionState == InteractionSessionState.Running)
             { Track(_craft._leftHandDisplayObj, AnimalPropKind.Craft); Track(_craft._rightHandDisplayObj, AnimalPropKind.Craft); }
             GameObject food = _foodDisplay != null && _foodDisplay.IsShowingItem ? _foodDisplay._displayObject : null;

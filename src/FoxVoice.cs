@@ -64,7 +64,7 @@ internal sealed class FoxVoice : System.IDisposable
     { if(_snarl!=null&&_cry!=null&&_howl!=null)return;
         var source=Resources.Load<ItemInfo>("item_population_wolf")?.spawnObject;
         if(source==null)throw new System.InvalidOperationException("Native wolf sound source unavailable.");
-        foreach(var events in source.GetComponentsInChildren<AnimatorEventPlaySounds>(true)) if(events.events!=null)foreach(var sound in events.events)
+        foreach(var owner in source.GetComponentsInChildren<AnimatorEventPlaySounds>(true)) if(owner.events!=null)foreach(var sound in owner.events)
         { var list=sound?.soundsList; if(list==null||list.clips==null||list.clips.Count==0)continue;
             if(list.name=="WolfBark")_snarl=list; else if(list.name=="WolfDeath")_cry=list; else if(list.name=="WolfHowl")_howl=list; }
         if(_snarl==null||_cry==null||_howl==null)throw new System.InvalidOperationException("WolfBark/WolfDeath/WolfHowl sound banks were not found.");

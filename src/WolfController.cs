@@ -512,10 +512,10 @@ internal sealed class WolfController : IDisposable
     /// </summary>
     private void ReleaseCarryVisibility(GameObject prop)
     {
-        var guardianRoot = _movement?.characterGeometry?.transform;
+        var geometryRoot = _movement?.characterGeometry?.transform;
         foreach (var renderer in prop.GetComponentsInChildren<UnityEngine.Renderer>(true))
-            if ((guardianRoot == null ||
-                    !renderer.transform.IsChildOf(guardianRoot)) &&
+            if ((geometryRoot == null ||
+                    !renderer.transform.IsChildOf(geometryRoot)) &&
                 _hidden.TryGetValue(renderer.GetInstanceID(), out var hidden))
             {
             renderer.forceRenderingOff = hidden.ForcedOff;
