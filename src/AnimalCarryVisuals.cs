@@ -472,7 +472,7 @@ internal sealed partial class AnimalCarryVisuals
                     d.HarvestWeight,
                     target,
                     Mathf.Max(0f, Time.deltaTime) * 24f);
-                rotation *= Quaternion.Euler(0f, 0f, 26f * d.HarvestWeight);
+                rotation *= Quaternion.Euler(0f, 0f, FoxHarvestGrip.DownTwist * d.HarvestWeight);
             }
             d.Root.transform.rotation = rotation;
             // The centre is converted with the new rotation and scale, so the visual centre lands

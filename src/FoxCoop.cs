@@ -243,7 +243,7 @@ internal static class FoxCoop
             {
                 // Only a 48-byte payload is decoded; any other length with the Fox magic is still
                 // swallowed so the game never sees it.
-                if (__1.Length == 48)
+                if (__1.Length == FoxCoopProtocol.Size)
                     FoxCoop.Receive(__instance, __0, __1.ToArray());
             }
             catch (Exception ex) { FoxCoop.TransportError(ex); }

@@ -120,7 +120,7 @@ internal static class FoxCoopProtocol
         // NaN and infinity fail IsFinite before the range checks; time is 0-120, yaw 0-360
         // degrees, hit 0-0.7.
         if (owner <= 0 || id == 0 || !float.IsFinite(time) || time < 0f || time > 120f ||
-            !float.IsFinite(yaw) || yaw < 0f || yaw > 360f || !float.IsFinite(hit) || hit < 0f || hit > 0.7f)
+            !float.IsFinite(yaw) || yaw < 0f || yaw > 360f || !float.IsFinite(hit) || hit < 0f || hit > FoxDamageReaction.Duration)
             return false;
         state = new(owner, id, BinaryPrimitives.ReadUInt32LittleEndian(data[24..]), (data[9] & 1) != 0,
             (data[9] & 2) != 0, data[10], data[11], data[12],

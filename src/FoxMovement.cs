@@ -44,8 +44,8 @@ internal sealed class FoxMovement : IDisposable
             _copy = copy;
             copy.name = "AskaFox_MovementProfile";
             // Base speed 6 with multiplier 10/6 gives a sprint speed of 10.
-            copy.speed = 6f;
-            copy.sprintMultiplier = 10f / 6f;
+            copy.speed = FoxProfile.MoveSpeed;
+            copy.sprintMultiplier = FoxProfile.SprintSpeed / FoxProfile.MoveSpeed;
             var nativeDrain = original.sprintStaminaUsage;
             if (nativeDrain?.parameter == null) throw new InvalidOperationException("Native sprint drain parameter missing.");
             // The drain parameter is cloned as well, so changing it leaves the native drain
@@ -53,7 +53,7 @@ internal sealed class FoxMovement : IDisposable
             _sprintDrain = UnityEngine.Object.Instantiate(nativeDrain.parameter);
             _sprintDrain.name = "AskaFox_SprintDrain";
             // Sprint drain of 16 per second, before the game's discounts.
-            _sprintDrain.SetValue(16);
+            _sprintDrain.SetValue(FoxProfile.SprintDrainPerSecond);
             copy.sprintStaminaUsage = new FloatParameterReference { parameter = _sprintDrain };
             movement.parameters = copy;
             Plugin.Logger.LogInfo($"Fox movement: base={copy.speed}, sprint={copy.speed * copy.sprintMultiplier}, sprint drain={copy.sprintStaminaUsage.Value}/s (native={nativeDrain.Value}/s, before discounts).");

@@ -43,7 +43,7 @@ internal static class FoxSkinAnimation
     private static float Align(float time, float contact) => time <= contact
         ? time / contact * ContactPhase
         : ContactPhase + (time - contact) / (1f - contact) * .85f;
-    internal static float FromHarvestPhase(float phase) => float.IsFinite(phase) ? Align(Math.Clamp(phase, 0f, 1f), .3f) : 0f;
+    internal static float FromHarvestPhase(float phase) => float.IsFinite(phase) ? Align(Math.Clamp(phase, 0f, 1f), FoxHarvestAnimation.ContactPhase) : 0f;
 }
 
 /// <summary>

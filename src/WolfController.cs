@@ -1079,7 +1079,7 @@ internal sealed class WolfController : IDisposable
         _visual.Tick(Mathf.Min(dt, 0.1f), 1f);
         // The hit reaction plays for 0.7 s after the hit, counting delay. It is weaker during an
         // attack, matching the local 0.65 scale.
-        if (state.Hit + delay < 0.7f && !_player.IsDead &&
+        if (state.Hit + delay < FoxDamageReaction.Duration && !_player.IsDead &&
             !FoxCoverageAnimation.IsReaction(clip))
             _visual.ApplyDamage(state.Hit + delay,
                 clip == "wolf_attack1" ? 0.65f : 1f);

@@ -43,7 +43,7 @@ internal static class WolfStats
             fox.name = "AskaFox_WoodlandShamanStats"; fox.hideFlags = HideFlags.DontUnloadUnusedAsset;
             // The copy inherits every other field of the source sheet; only these three pools and
             // the profile stats below differ.
-            fox.vitality = 150f; fox.stamina = 160f; fox.staminaRegen = 30f;
+            fox.vitality = FoxProfile.Vitality; fox.stamina = FoxProfile.Stamina; fox.staminaRegen = FoxProfile.StaminaRegen;
             // A fresh array is built so the source sheet's entries are never modified; the
             // template stays reusable for non-fox players.
             Il2CppReferenceArray<CharacterDataSheet.BaseStats> stats = new(source.baseStats.Length);
@@ -62,8 +62,8 @@ internal static class WolfStats
 
     internal static void Apply(AttributeManager manager, Dictionary<int, float> originals = null, bool fox = false)
     {
-        Set(manager, CharacterConstants.c_Vitality_Attr, 150f, originals);
-        Set(manager, CharacterConstants.c_Stamina_Attr, 160f, originals);
+        Set(manager, CharacterConstants.c_Vitality_Attr, FoxProfile.Vitality, originals);
+        Set(manager, CharacterConstants.c_Stamina_Attr, FoxProfile.Stamina, originals);
         foreach (CharacterDataSheet.BaseStats entry in FoxSheet.baseStats) if (FoxProfile.TryValue(entry.baseStat.name, out _)) Set(manager, entry.baseStat.GetID(), entry.value, originals);
     }
 
@@ -88,9 +88,9 @@ internal static class WolfStats
         Pending.Remove(player.GetInstanceID()); Applied.Remove(player.GetInstanceID());
         Ensure(player.dataSheet); player.dataSheet = FoxSheet;
         AttributeManager attributes = player.Attributes;
-        Set(attributes, CharacterConstants.c_Vitality_Attr, 150f);
-        Set(attributes, CharacterConstants.c_Stamina_Attr, 160f);
-        Set(attributes, CharacterConstants.c_StaminaRegen_Attr, 30f);
+        Set(attributes, CharacterConstants.c_Vitality_Attr, FoxProfile.Vitality);
+        Set(attributes, CharacterConstants.c_Stamina_Attr, FoxProfile.Stamina);
+        Set(attributes, CharacterConstants.c_StaminaRegen_Attr, FoxProfile.StaminaRegen);
         foreach (CharacterDataSheet.BaseStats entry in FoxSheet.baseStats)
         {
             string name = entry.baseStat.name;

@@ -43,7 +43,7 @@ internal sealed class WolfVisual : System.IDisposable
         _fox.Tick(delta, speed);
         // Lift eases towards 0.55 units at 2.2 units per second, reaching full height in 0.25 s; a
         // negative delta moves nothing.
-        _chairLift = Mathf.MoveTowards(_chairLift, FoxChairPose.IsChair(ClipName) ? 0.55f : 0f, Mathf.Max(0f, delta) * 2.2f);
+        _chairLift = Mathf.MoveTowards(_chairLift, FoxChairPose.IsChair(ClipName) ? FoxChairPose.Height : 0f, Mathf.Max(0f, delta) * 2.2f);
         // Added each tick on top of the position set by the rig, so Tick must follow whatever
         // places Root.
         Root.transform.position += Vector3.up * _chairLift;
