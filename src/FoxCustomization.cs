@@ -54,8 +54,8 @@ internal static class FoxCustomization
     internal static void Write(DataObject record, FoxPalette colors)
     {
         // Both keys are always written together so Read finds a matching pair.
-        record.AddElement(CoatKey, (DataElement)colors.Coat);
-        record.AddElement(EyeKey, (DataElement)colors.Eye);
+        record.AddElement(CoatKey, colors.Coat);
+        record.AddElement(EyeKey, colors.Eye);
     }
     internal static void Register(PlayerCharacter player) =>
         Players[player.GetInstanceID()] = (player, Loaded ?? Selected);

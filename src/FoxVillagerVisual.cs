@@ -107,7 +107,7 @@ namespace AskaWolfPrototype
             // A damage swing plays the fox attack only when the animator is not in a smith,
             // harvest, soil, build or skin state. Those tool swings also raise this event and are
             // shown as tool work instead.
-            _swing = (Il2CppSystem.Action<MeleeManager.MeleeWeapon>)new Action<MeleeManager.MeleeWeapon>(_ =>
+            _swing = new Action<MeleeManager.MeleeWeapon>(_ =>
             {
                 if (!FoxNativeSmith.Read(_animator, true, _femaleHarvest, out string smith, out float smithPhase)
                     && !FoxNativeHarvest.Read(_animator, out string harvest, out float harvestPhase)
@@ -116,7 +116,7 @@ namespace AskaWolfPrototype
                     && !FoxNativeSkin.Read(_animator, true, _femaleHarvest, SkinHarvest, out string skin, out float skinPhase)) Pulse("wolf_attack1");
             });
             if (_melee != null) _melee.OnBeginDamageSwing += _swing;
-            _damage = (Il2CppSystem.Action<DamageData>)new Action<DamageData>(_ => Pulse("fox_hit"));
+            _damage = new Action<DamageData>(_ => Pulse("fox_hit"));
             _v.OnTakeDamage += _damage;
             _foodDisplay = _v.GetComponentInChildren<ConsumableDisplayer>(true);
         }

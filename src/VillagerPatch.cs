@@ -129,8 +129,7 @@ internal static class FoxTreatmentContext
             entry.Actor != actor || entry.Session == null ||
             entry.Session.SessionState != InteractionSessionState.Occupied ||
             entry.Session.Interaction != entry.Station || entry.Geometry?._startedActions == null) return false;
-        var actions = entry.Geometry._startedActions;
-        using var enumerator = actions.GetEnumerator();
+        using var enumerator = entry.Geometry._startedActions.GetEnumerator();
         while (enumerator.MoveNext()) if (enumerator.Current == entry.Action) return true;
         return false;
     }
