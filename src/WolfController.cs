@@ -982,7 +982,7 @@ internal sealed class WolfController : IDisposable
             }
         }
         _wasDead = dead;
-        // Usher scuffle may start as callback-ready and become ACTIVE several
+        // A native dodge may start as callback-ready and become ACTIVE several
         // frames later. Resolve this by native state, not repeated callbacks.
         if (nativeDodging && traversal == "fox_scurry") _visual.FollowNativePhase(nativeDodge);
         if (emoteOverridesMovement) _visual.FollowNativePhase(nativeEmotePhase);
